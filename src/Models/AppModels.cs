@@ -21,7 +21,11 @@ public enum LogEventType
     Login,
     SetName,
     Validation,
-    Unknown
+    Unknown,
+    VehicleDestruction,
+    ChestOwnership,
+    Violation,
+    GameplayLockpick
 }
 
 /// <summary>
@@ -127,9 +131,9 @@ public record BankCardInfo(
     double? X,
     double? Y,
     double? Z,
-    string? HolderClass,
-    int? HolderOwnerUpid,
-    string? HolderOwnerName);
+    string? HolderClass = null,
+    int? HolderOwnerUpid = null,
+    string? HolderOwnerName = null);
 
 public record SquadMember(int UserProfileId, string Name, int Rank, int Fame, int Playtime);
 

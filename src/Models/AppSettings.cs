@@ -125,3 +125,46 @@ public class SquadTierLimit
     /// </summary>
     public string? Zones { get; set; }
 }
+
+/// <summary>
+/// Übertragungsprotokoll für den DB-Download. Ftp steht zuerst, damit Settings ohne diesen Key FTP bleiben.
+/// </summary>
+public enum TransferProtocol
+{
+    Ftp,
+    Sftp
+}
+
+/// <summary>
+/// Fahrzeug-Modus: gestaffelte Tiers (Experte) oder einfaches Limit pro Person und Fahrzeugtyp.
+/// </summary>
+public enum VehicleRuleMode
+{
+    ExpertTiers,
+    PerPersonSimple
+}
+
+/// <summary>
+/// Werte für int-Schalter wie BasesWithoutFlags (-1 = aus).
+/// </summary>
+public static class FeatureMode
+{
+    public const int Off = -1;
+}
+
+/// <summary>
+/// Max. Anzahl eines Fahrzeugtyps pro Person (z. B. "Vehicle:BPC_Rager").
+/// </summary>
+public class VehiclePerPersonLimit
+{
+    public string VehicleClass { get; set; } = "";
+    public int MaxPerPerson { get; set; }
+}
+
+/// <summary>
+/// Regel-Override für einen Zonen-Konfig-Namen.
+/// </summary>
+public class ZoneRuleOverride
+{
+    public string ZoneConfigName { get; set; } = "";
+}

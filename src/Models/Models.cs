@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
+using ScumDBTool.Helpers;
 
 namespace ScumDBTool.Models
 {
@@ -23,6 +24,23 @@ namespace ScumDBTool.Models
         double? Z);
 
 
+
+    /// <summary>
+    /// Eine Zeile der Fahrzeugliste (ScumVehicleService.ListAllVehicles). Koordinaten fehlen, wenn kein entity-Eintrag existiert.
+    /// </summary>
+    public sealed class VehicleRow
+    {
+        public string VehicleAssetId { get; set; } = "";
+        public long VehicleEntityId { get; set; }
+        public string VehicleName { get; set; } = "";
+        public int? OwnerUserProfileId { get; set; }
+        public string? OwnerName { get; set; }
+        public bool IsEmpty { get; set; }
+        public string LastAccess { get; set; } = "";
+        public double? X { get; set; }
+        public double? Y { get; set; }
+        public double? Z { get; set; }
+    }
 
     public record VehicleContainerInfo(
         long ContainerEntityId,   // <- wichtig: Entity-ID

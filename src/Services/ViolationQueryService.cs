@@ -123,7 +123,9 @@ WHERE COALESCE(cc.cabinet_count,0) > 0
             Cabinets = cabinets,
             Allowed = allowed,
             OverBy = overBy,
-            ZoneName = zoneName ?? ""
+            ZoneName = zoneName ?? "",
+            BaseX = bx,
+            BaseY = by
           });
         }
       }
@@ -758,7 +760,9 @@ ORDER BY bh.avg_health ASC, bh.elements DESC
           Elements = SafeInt(rr, "elements", 0),
           AvgHealth = Math.Clamp(avg, 0.0, 1.0),
           AvgPct = (int)Math.Round(Math.Clamp(avg, 0.0, 1.0) * 100.0),
-          ZoneName = zone
+          ZoneName = zone,
+          BaseX = bx,
+          BaseY = by
         });
       }
 

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Controls;
 using ScumDBTool.Models;
 using ScumDBTool.Services;
@@ -14,5 +15,7 @@ namespace ScumDBTool.Views
             var service = new AdminRightsService(new ScumDbService());
             DataContext = new AdminRightsViewModel(service);
         }
+
+        private void Reload_Click(object sender, RoutedEventArgs e) => ((AdminRightsViewModel)DataContext).Reload();
     }
 }

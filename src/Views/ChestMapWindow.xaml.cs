@@ -166,7 +166,7 @@ namespace ScumDBTool.Views
         /// u = 0 (the left edge). For x = -140000, u = 730000 / 1460000 = 0.5 (the middle).
         /// Coordinates outside the bounds land outside the image.
         /// </summary>
-        private static (double sx, double sy) WorldToPixel(double x, double y, double mapW, double mapH)
+        internal static (double sx, double sy) WorldToPixel(double x, double y, double mapW, double mapH)
         {
             var u = (WorldMaxX - x) / (WorldMaxX - WorldMinX);
             var v = (WorldMaxY - y) / (WorldMaxY - WorldMinY);

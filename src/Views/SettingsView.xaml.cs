@@ -136,12 +136,14 @@ namespace ScumDBTool.Views
         {
             ProtocolBadge.Text = "SFTP";
             ProtocolHintText.Text = "SFTP (SSH, Port 22)";
+            if (PortBox.Text.Trim() == "21") PortBox.Text = "22";
         }
 
         private void SftpSwitch_Unchecked(object sender, RoutedEventArgs e)
         {
             ProtocolBadge.Text = "FTP";
             ProtocolHintText.Text = "FTP (Port 21)";
+            if (PortBox.Text.Trim() == "22") PortBox.Text = "21";
         }
 
         private void Save_Click(object sender, RoutedEventArgs e)
@@ -523,7 +525,7 @@ namespace ScumDBTool.Views
                 // ZoneQueryService braucht ScumDbService (Service)
                 var svc = new ZoneQueryService(new ScumDbService());
 
-                var zones = svc.LoadZoneConfigNames(dbId: 1);
+                var zones = svc.LoadZoneConfigNames(mapId: 1);
 
                 foreach (var z in zones.OrderBy(x => x))
                     _zoneNames.Add(z);
@@ -697,6 +699,8 @@ namespace ScumDBTool.Views
                         .ToList();
                 }
 
+                r.WardrobeSquadTiers = _wardrobeTierItems.OrderBy(t => t.SquadSize).ToList();
+
                 // Flugzeug / Boot
                 ReadStarPair(EnablePlanesCheck, MaxPlanesSoloBox, MaxPlanesSquadBox,
                     out int pSolo, out int pSquad, "Max Flugzeug*");
@@ -835,6 +839,17 @@ namespace ScumDBTool.Views
                 cb.GetBindingExpression(Selector.SelectedItemProperty)?.UpdateSource();
             }
         }
+        /// <summary>
+        /// Walks up the visual tree to the first parent of type T, or null.
+        /// </summary>
+        private static T? FindAncestor<T>(DependencyObject child) where T : DependencyObject
+        {
+            var cur = System.Windows.Media.VisualTreeHelper.GetParent(child);
+            while (cur != null && cur is not T)
+                cur = System.Windows.Media.VisualTreeHelper.GetParent(cur);
+            return cur as T;
+        }
+
         private static int ReadIntMin(TextBox box, int min, string label)
         {
             if (!int.TryParse(box.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var v))
