@@ -105,7 +105,7 @@ public sealed class LogEventService
 
     // gameplay lockpick (minigame) - ok that we ignore others in that channel
     private static readonly Regex RxLockpick = new(
-        @"^\[LogMinigame\]\s+\[(?<mini>[^\]]+)\]\s+User:\s+(?<name>[^ ]+)\s+\((?<upid>\d+),\s+(?<steam>\d+)\)\.\s+Success:\s+(?<succ>Yes|No)\..*?(Location:\s+X=(?<x>-?\d+(\.\d+)?)\s+Y=(?<y>-?\d+(\.\d+)?)\s+Z=(?<z>-?\d+(\.\d+)?))?",
+        @"^\[LogMinigame\]\s+\[(?<mini>[^\]]+)\]\s+User:\s+(?<name>[^ ]+)\s+\((?<upid>\d+),\s+(?<steam>\d+)\)\.\s+Success:\s+(?<succ>Yes|No)\.(.*?Location:\s+X=(?<x>-?\d+(\.\d+)?)\s+Y=(?<y>-?\d+(\.\d+)?)\s+Z=(?<z>-?\d+(\.\d+)?))?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
@@ -317,11 +317,11 @@ public sealed class LogEventService
 
     private static string GuessChannelFromFile(string path)
     {
-        // "login_2026.01.30-19.11.37.log" -> "login"
+        // "login_2026.01.30-19.11.37.log" -> "login", "vehicle_destruction_2026.01.30-19.11.37.log" -> "vehicle_destruction"
         var name = Path.GetFileNameWithoutExtension(path) ?? "";
-        // The name is cut at the first underscore. A name without one, or one that starts with
-        // one, is returned whole.
-        int i = name.IndexOf('_');
+        // The name is cut at the last underscore, since kinds such as chest_ownership contain one
+        // themselves. A name without one, or one that starts with one, is returned whole.
+        int i = name.LastIndexOf('_');
         return i > 0 ? name.Substring(0, i) : name;
     }
 }
