@@ -398,7 +398,7 @@ WHERE {EscapeIdent(steamCol)} IN ({string.Join(",", ppNames)})";
             .Where(x => !string.IsNullOrWhiteSpace(x))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
-        var allIds = serverAdmins.Union(adminUsers).Union(dbUsers).ToList();
+        var allIds = serverAdmins.Union(adminUsers, StringComparer.OrdinalIgnoreCase).Union(dbUsers, StringComparer.OrdinalIgnoreCase).ToList();
         allIds.Sort(StringComparer.OrdinalIgnoreCase);
 
         var allIdSet = allIds.ToHashSet(StringComparer.OrdinalIgnoreCase);
