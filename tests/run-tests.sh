@@ -13,7 +13,10 @@ if [ -n "$missing" ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing
 fi
 
-ROOT="$(mktemp -d)/server"
+# The SFTP user must be able to reach ROOT, so its temporary parent is opened up.
+TMP="$(mktemp -d)"
+chmod 755 "$TMP"
+ROOT="$TMP/server"
 bash stubs/start-servers.sh "$ROOT"
 trap 'bash stubs/stop-servers.sh "$ROOT"' EXIT
 
