@@ -949,7 +949,7 @@ namespace ScumDBTool.Services
             // Every public entry point goes through here, so a missing database file surfaces as
             // FileNotFoundException before any query runs.
             if (!File.Exists(dbPath))
-                throw new FileNotFoundException("Lokale SCUM.db nicht gefunden.");
+                throw new FileNotFoundException("Lokale SCUM.db nicht gefunden. Bitte zuerst \"DB laden\" ausführen.");
             // ReadOnly keeps every query from writing to the local copy. Without pooling, each
             // disposed connection really closes the file.
             return $"Data Source={dbPath};Mode=ReadOnly;Pooling=False;";

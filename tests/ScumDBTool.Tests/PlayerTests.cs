@@ -108,5 +108,6 @@ public class PlayerTests
         var ex = Assert.Throws<FileNotFoundException>(() => new ScumDbService().OpenConnectionReadOnly());
         Assert.Contains("DB laden", ex.Message);
         Assert.Throws<FileNotFoundException>(() => new PlayerListService(new ZoneQueryService(new ScumDbService())).LoadAllPlayers(10));
+        Assert.Contains("DB laden", Assert.Throws<FileNotFoundException>(() => new PlayerInfoService().LoadByName("Alpha", false)).Message);
     }
 }
