@@ -173,6 +173,19 @@ namespace ScumDBTool.Views
             return (u * mapW, v * mapH);
         }
 
+        /// <summary>
+        /// Places a round marker for a world position on a layer sized to the map's pixels; used by
+        /// the vehicle map and the map replay.
+        /// </summary>
+        internal static void AddMarker(Canvas layer, BitmapSource map, double x, double y, double size, Brush fill, string toolTip)
+        {
+            var (sx, sy) = WorldToPixel(x, y, map.PixelWidth, map.PixelHeight);
+            var marker = new Ellipse { Width = size, Height = size, Fill = fill, Stroke = Brushes.Black, ToolTip = toolTip };
+            Canvas.SetLeft(marker, sx - size / 2);
+            Canvas.SetTop(marker, sy - size / 2);
+            layer.Children.Add(marker);
+        }
+
         private void OpenChestPopup(ChestLocation c)
         {
             _popupChest = c;

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
 using ScumDBTool.Models;
 using ScumDBTool.Services;
 
@@ -70,18 +69,8 @@ namespace ScumDBTool.Views
             {
                 if (ev.X == null || ev.Y == null) continue;
 
-                var (sx, sy) = ChestMapWindow.WorldToPixel(ev.X.Value, ev.Y.Value, src.PixelWidth, src.PixelHeight);
-                var marker = new Ellipse
-                {
-                    Width = 8,
-                    Height = 8,
-                    Fill = Brushes.OrangeRed,
-                    Stroke = Brushes.Black,
-                    ToolTip = $"{ev.Timestamp:dd.MM.yyyy HH:mm:ss}\n{ev.Title}\n{ev.Details}"
-                };
-                Canvas.SetLeft(marker, sx - marker.Width / 2);
-                Canvas.SetTop(marker, sy - marker.Height / 2);
-                MarkersLayer.Children.Add(marker);
+                ChestMapWindow.AddMarker(MarkersLayer, src, ev.X.Value, ev.Y.Value, 8, Brushes.OrangeRed,
+                    $"{ev.Timestamp:dd.MM.yyyy HH:mm:ss}\n{ev.Title}\n{ev.Details}");
                 shown++;
             }
 

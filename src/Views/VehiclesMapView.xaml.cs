@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
 using ScumDBTool.Models;
 
 namespace ScumDBTool.Views
@@ -34,19 +33,9 @@ namespace ScumDBTool.Views
             foreach (var v in _vehicles.Where(v => v.X.HasValue && v.Y.HasValue))
             {
                 // Gleiche Welt->Pixel-Umrechnung wie die Kisten-Karte
-                var (sx, sy) = ChestMapWindow.WorldToPixel(v.X!.Value, v.Y!.Value, src.PixelWidth, src.PixelHeight);
                 var owner = string.IsNullOrWhiteSpace(v.OwnerName) ? "kein Owner" : v.OwnerName;
-                var marker = new Ellipse
-                {
-                    Width = 10,
-                    Height = 10,
-                    Fill = Brushes.DeepSkyBlue,
-                    Stroke = Brushes.Black,
-                    ToolTip = $"{v.VehicleName}\nEntity: {v.VehicleEntityId}\nOwner: {owner}\nLetzter Zugriff: {v.LastAccess}"
-                };
-                Canvas.SetLeft(marker, sx - marker.Width / 2);
-                Canvas.SetTop(marker, sy - marker.Height / 2);
-                MarkersLayer.Children.Add(marker);
+                ChestMapWindow.AddMarker(MarkersLayer, src, v.X!.Value, v.Y!.Value, 10, Brushes.DeepSkyBlue,
+                    $"{v.VehicleName}\nEntity: {v.VehicleEntityId}\nOwner: {owner}\nLetzter Zugriff: {v.LastAccess}");
             }
         }
     }
