@@ -22,6 +22,8 @@ public static class AppPaths
     public static readonly string LocalServerSettingsPath = Path.Combine(CacheDir, "ServerSettings.ini");
     public static string LocalServerSettingsAdminUsersPath => Path.Combine(CacheDir, "ServerSettingsAdminUsers.ini");
     public static string LocalAdminUsersPath => Path.Combine(CacheDir, "AdminUsers.ini");
+    // SFTP host keys per "host:port", remembered on first connect.
+    public static string KnownHostsFile => Path.Combine(AppRoot, "known_hosts");
     
 
 }

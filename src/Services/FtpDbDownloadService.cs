@@ -210,6 +210,9 @@ namespace ScumDBTool.Services
                 {
                     KeepAliveInterval = TimeSpan.FromSeconds(10)
                 };
+                // Host key: remembered on first connect; a different key later makes Connect throw
+                // SshConnectionException, before the password is sent.
+                sftp.HostKeyReceived += (_, e) => e.CanTrust = IsKnownOrNewHostKey($"{host}:{port}", e.HostKeyName + " " + e.FingerPrintSHA256);
 
                 ct.ThrowIfCancellationRequested();
                 sftp.Connect();
@@ -304,6 +307,23 @@ namespace ScumDBTool.Services
                     $"Prüfe:\n• Host korrekt?\n• Port {port} offen?\n• SFTP wirklich aktiv?\n• Firewall/Provider blockt?",
                     ex);
             }
+        }
+
+        /// <summary>
+        /// Trust on first use: an unknown host:port gets its key written to KnownHostsFile; a known
+        /// one must present the same key.
+        /// </summary>
+        private static bool IsKnownOrNewHostKey(string hostPort, string key)
+        {
+            var file = AppPaths.KnownHostsFile;
+            var known = File.Exists(file)
+                ? File.ReadLines(file).FirstOrDefault(l => l.StartsWith(hostPort + " ", StringComparison.OrdinalIgnoreCase))
+                : null;
+            if (known != null) return known.Substring(hostPort.Length + 1) == key;
+
+            Directory.CreateDirectory(AppPaths.AppRoot);
+            File.AppendAllLines(file, new[] { hostPort + " " + key });
+            return true;
         }
 
         /// <summary>
@@ -469,7 +489,8 @@ namespace ScumDBTool.Services
         }
 
         /// <summary>
-        /// False for any exception and for any status other than Success. Only command errors are
+        /// False for any exception and for any status other than Success; a partial .tmp is then
+        /// deleted, so ReplaceOptionalWithRetry keeps the cached copy. Only command errors are
         /// written to the debug log.
         /// </summary>
         private static bool TryDownloadFile(FtpClient client, string remotePath, string localTmp)
@@ -478,17 +499,17 @@ namespace ScumDBTool.Services
             try
             {
                 var st = client.DownloadFile(localTmp, remotePath, FtpLocalExists.Resume, FtpVerify.None);
-                return st == FtpStatus.Success;
+                if (st == FtpStatus.Success) return true;
             }
             catch (FluentFTP.Exceptions.FtpCommandException ex)
             {
                 FtpDebugLog.Write($"AdminIni download failed: {remotePath} -> {ex.GetType().Name}: {ex.Message}");
-                return false;
             }
             catch (Exception)
             {
-                return false;
             }
+            try { if (File.Exists(localTmp)) File.Delete(localTmp); } catch { }
+            return false;
         }
 
         /// <summary>

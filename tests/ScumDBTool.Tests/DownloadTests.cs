@@ -84,5 +84,13 @@ public class DownloadTests
             () => new FtpDbDownloadService().DownloadLatestAsync(wrongPassword));
         Assert.Equal("SFTP Login fehlgeschlagen (User/Passwort falsch).", userEx.Message);
         Assert.Equal("previous", File.ReadAllText(AppPaths.LocalDbPath));
+
+        // A host key other than the one remembered for host and port is refused.
+        var knownHosts = Path.Combine(AppPaths.AppRoot, "known_hosts");
+        File.WriteAllText(knownHosts, "127.0.0.1:2222 ssh-ed25519 AAAAothersHostKeyFingerprint\n");
+        await Assert.ThrowsAsync<FtpDbDownloadService.UserMessageException>(
+            () => new FtpDbDownloadService().DownloadLatestAsync(TestEnv.SftpSettings(tree)));
+        File.Delete(knownHosts);
+        Assert.Equal("previous", File.ReadAllText(AppPaths.LocalDbPath));
     }
 }
