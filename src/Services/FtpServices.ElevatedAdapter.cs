@@ -58,6 +58,8 @@ namespace ScumDBTool.Services
                 {
                     // GetFileSize nutzt SIZE
                     long sz = client.GetFileSize(full);
+                    // A failed SIZE gives -1 instead of throwing; the MDTM check below decides then.
+                    if (sz < 0) throw new FluentFTP.Exceptions.FtpException("SIZE failed");
                     FtpDebugLog.Write($"[Elevated] Exists YES: {full} (size={sz})");
                     return true;
                 }
@@ -72,7 +74,9 @@ namespace ScumDBTool.Services
                     // Fallback: MDTM. Zeit nicht nötig, nur Existenz.
                     try
                     {
-                        _ = client.GetModifiedTime(full);
+                        // A failed MDTM gives DateTime.MinValue instead of throwing.
+                        if (client.GetModifiedTime(full) == System.DateTime.MinValue)
+                            throw new FluentFTP.Exceptions.FtpException("MDTM failed");
                         FtpDebugLog.Write("[Elevated] Exists YES via MDTM: " + full);
                         return true;
                     }
@@ -193,9 +197,9 @@ namespace ScumDBTool.Services
                     remotePath = NormalizeFtpPath(remoteDir + "/" + remoteName);
                 }
 
-                // Resume continues an existing local file from its current length instead of
-                // overwriting it. Any status other than Success becomes an exception.
-                var status = client.DownloadFile(localPath, remotePath, FtpLocalExists.Resume, FtpVerify.None);
+                // An existing local file is overwritten. Any status other than Success becomes an
+                // exception.
+                var status = client.DownloadFile(localPath, remotePath, FtpLocalExists.Overwrite, FtpVerify.None);
                 if (status != FtpStatus.Success)
                     throw new System.Exception($"FTP Download fehlgeschlagen: {remoteName} ({status})");
             });

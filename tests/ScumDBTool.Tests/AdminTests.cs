@@ -114,4 +114,19 @@ public class AdminTests
         Assert.Equal(Path.Combine(Environment.GetEnvironmentVariable("HOME")!, "Downloads", "SCUM.db"), exported);
         Assert.Equal(File.ReadAllBytes(vm.LocalDbPath), File.ReadAllBytes(exported));
     }
+
+    [Fact]
+    public async Task Ftp_adapter_tells_missing_files_and_replaces_an_older_local_copy()
+    {
+        var tree = TestEnv.NewServerTree();
+        var ftp = new FluentFtpServiceAdapter(TestEnv.FtpSettings(tree));
+
+        Assert.True(await ftp.FileExistsAsync("SCUM.db"));
+        Assert.False(await ftp.FileExistsAsync("SCUM.db-wal"));
+
+        var local = Path.Combine(TestEnv.Temp, "SCUM.db");
+        File.WriteAllText(local, "older");
+        await ftp.DownloadFileAsync("SCUM.db", local);
+        Assert.Equal(File.ReadAllBytes(Path.Combine(TestEnv.StubRoot, tree, "SCUM/Saved/SaveFiles/SCUM.db")), File.ReadAllBytes(local));
+    }
 }
