@@ -26,9 +26,10 @@ public sealed class LogEventService
         if (!Directory.Exists(logsDir))
             return new List<LogEvent>();
 
-        // Newest first by filename (FTP names usually include timestamp)
+        // Newest first by the timestamp after the channel in the file name (FTP names usually
+        // include it), so the hard limit keeps the newest files of all channels.
         var files = Directory.EnumerateFiles(logsDir, "*.log", SearchOption.TopDirectoryOnly)
-            .OrderByDescending(f => f)
+            .OrderByDescending(f => Path.GetFileName(f).Substring(GuessChannelFromFile(f).Length), StringComparer.Ordinal)
             .ToList();
 
         // The initial capacity is capped at 5000, so a large hardLimit does not preallocate; the
@@ -60,9 +61,9 @@ public sealed class LogEventService
 
                 results.Add(ev);
 
-                // The limit counts parsed events across all files. Because files are taken in
-                // descending name order, the limit keeps events from those files, and the last
-                // file may be cut partway.
+                // The limit counts parsed events across all files. Because files are taken newest
+                // first, the limit keeps events from those files, and the last file may be cut
+                // partway.
                 if (results.Count >= hardLimit)
                     break;
             }

@@ -46,11 +46,18 @@ public class LogTests
             "2026.12.11-11.00.00: '127.0.0.1 76561198000000001:Alpha(1)' logged out at: X=4.0 Y=5.0 Z=6.0"
         });
 
+        // An older file of a channel whose name sorts after "login".
+        TestEnv.WriteLog(Path.Combine(Logs, "violations_2026.12.01-10.00.00.log"), new[]
+        {
+            "2026.12.01-10.00.00: [Violation Kick] Teleport. ServerLocation: X=1.0 Y=2.0 Z=3.0, ClientLocation: X=1.0 Y=2.0 Z=3.0, Distance: 0.0 m, User: Alpha (1, 76561198000000001)"
+        });
+
         var all = new LogEventService().LoadAllEvents();
-        Assert.Equal(new[] { "Logout", "Login" }, all.Select(e => e.Title));
+        Assert.Equal(new[] { "Logout", "Login", "Violation Kick" }, all.Select(e => e.Title));
         Assert.Equal(4d, all[0].X);
 
-        Assert.Single(new LogEventService().LoadAllEvents(hardLimit: 1));
+        // The limit keeps the events of the newest file.
+        Assert.Equal("Login", Assert.Single(new LogEventService().LoadAllEvents(hardLimit: 1)).Title);
     }
 
     private static LogParserRegistry Registry() => new(new ILogParser[]
@@ -66,10 +73,12 @@ public class LogTests
     [InlineData("gameplay", typeof(GameplayParser), LogEventType.GameplayLockpick)]
     public void Registry_hands_each_log_line_to_its_parser(string channel, Type parserType, LogEventType type)
     {
+        var file = Directory.GetFiles(Path.Combine(TestEnv.Stubs, "Logs"), channel + "_*.log").Single();
+        Assert.Equal(channel, LogParseUtil.GuessChannelFromFile(file));
+
         var parser = Assert.Single(Registry().GetParsers(channel));
         Assert.IsType(parserType, parser);
 
-        var file = Directory.GetFiles(Path.Combine(TestEnv.Stubs, "Logs"), channel + "_*.log").Single();
         var lines = File.ReadAllLines(file);
         var events = lines.SelectMany((l, i) => parser.ParseLine(channel, file, i, l)).ToList();
 
@@ -91,6 +100,10 @@ public class LogTests
             "2026.12.10-10.00.05: '127.0.0.1 76561198000000001:Alpha(1)' logged out at: X=-1.5 Y=2 Z=3").Single();
         Assert.Equal(("Logout: Alpha", "SteamId: 76561198000000001 | IP: 127.0.0.1", -1.5, 2d, 3d),
             (login.Title, login.Details, login.X, login.Y, login.Z));
+
+        var violation = new ViolationsParser().ParseLine("violations", "v.log", 0,
+            "2026.12.10-10.20.00: [Violation Punishment] Speedhack. ServerLocation: X=5000.0, Y=6000.0, Z=100.0 User: Bravo (2, 76561198000000002)").Single();
+        Assert.Equal(("Violation Punishment: Bravo", 5000d, 6000d, 100d), (violation.Title, violation.X, violation.Y, violation.Z));
 
         Assert.Empty(Registry().GetParsers("economy"));
     }

@@ -3,7 +3,7 @@ using ScumDBTool.Models;
 namespace ScumDBTool.Services.LogParsing;
 
 /// <summary>
-/// Parser-Strategie für einen Log-Channel (Dateiname bis zum ersten '_').
+/// Parser-Strategie für einen Log-Channel (Dateiname bis zum letzten '_').
 /// </summary>
 public interface ILogParser
 {

@@ -79,14 +79,14 @@ internal static class LogParseUtil
     }
 
     /// <summary>
-    /// The channel is the file name up to the first underscore, so "gameplay_01.log" gives
-    /// "gameplay". With no underscore, or one in first position, the whole name without its
-    /// extension is used.
+    /// The channel is the file name up to the last underscore, so "gameplay_01.log" gives
+    /// "gameplay" and "chest_ownership_01.log" gives "chest_ownership". With no underscore, or one
+    /// in first position, the whole name without its extension is used.
     /// </summary>
     internal static string GuessChannelFromFile(string path)
     {
         var fn = Path.GetFileNameWithoutExtension(path) ?? "";
-        var idx = fn.IndexOf('_');
+        var idx = fn.LastIndexOf('_');
         if (idx <= 0) return fn;
         return fn.Substring(0, idx);
     }

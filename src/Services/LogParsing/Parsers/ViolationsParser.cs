@@ -9,7 +9,7 @@ public sealed class ViolationsParser : ILogParser
 
     // [Violation Punishment] ... ServerLocation: X=..., Y=..., Z=... ... User: Name (..., 700...)
     private static readonly Regex Rx = new(
-        @"\[(?<tag>[^\]]+)\].*ServerLocation:\s*X\s*=\s*(?<x>-?\d+(\.\d+)?)\s*Y\s*=\s*(?<y>-?\d+(\.\d+)?)\s*Z\s*=\s*(?<z>-?\d+(\.\d+)?).*User:\s*(?<name>[^()]+)\s*\((?<upid>\d+),\s*(?<sid>\d+)\)",
+        @"\[(?<tag>[^\]]+)\].*ServerLocation:\s*X\s*=\s*(?<x>-?\d+(\.\d+)?)[\s,]*Y\s*=\s*(?<y>-?\d+(\.\d+)?)[\s,]*Z\s*=\s*(?<z>-?\d+(\.\d+)?).*User:\s*(?<name>[^()]+)\s*\((?<upid>\d+),\s*(?<sid>\d+)\)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public IEnumerable<LogEvent> ParseLine(string channel, string file, int lineIndex, string line)
