@@ -1087,9 +1087,9 @@ WHERE
             // page size
             int take = Math.Min(limit, 5000);
 
-            // We scan newest-first and stop when we have enough.
+            // We scan newest-first (by file time, whatever the channel) and stop when we have enough.
             var files = Directory.EnumerateFiles(logDir, "*.log", SearchOption.TopDirectoryOnly)
-                .OrderByDescending(f => f)
+                .OrderByDescending(File.GetLastWriteTimeUtc)
                 .ToList();
 
             var outp = new List<PlayerLogEntry>(take);
@@ -1132,7 +1132,7 @@ WHERE
                         SourceFile = Path.GetFileName(file)
                     });
 
-                    if (outp.Count >= limit)
+                    if (outp.Count >= take)
                     {
                         done = true;
                         break;
@@ -1391,7 +1391,7 @@ WHERE
             var accounts = conn.Query($@"
         SELECT
             {accountIdCol} as BankAccountId,
-            COALESCE({numberCol}, '') as AccountNumber
+            COALESCE({numberCol ?? "NULL"}, '') as AccountNumber
         FROM bank_account_registry
         WHERE {upidCol} = @upid;", new { upid })
             .Select(r =>
@@ -1438,7 +1438,7 @@ WHERE
                 var cEnt = PickCol(ccols, "card_entity_id", "cardEntityId");
                 var cTyp = PickCol(ccols, "card_type", "cardType");
 
-                if (cAcc != null && cTyp != null)
+                if (cAcc != null && cTyp != null && cEnt != null)
                 {
                     // optional mit entity join (nur wenn entity existiert)
                     var entHasPos = TableExists(conn, "entity");
