@@ -172,15 +172,16 @@ WHERE COALESCE(cc.cabinet_count,0) > 0
       using var con = _db.OpenConnectionReadOnly();
 
       // Each player is assigned only their lowest squad id, so every flag lands in exactly one
-      // group. DISTINCT on base, owner and asset counts identical flag assets of one owner on one
-      // base once.
+      // group, and a squad's flags are counted together whichever member placed them; the owner
+      // columns show its member with the lowest profile id. DISTINCT on base, owner and asset
+      // counts identical flag assets of one owner on one base once.
       const string sql = @"
 SELECT
   CASE WHEN sm.squad_id IS NULL THEN 'solo:' || t.owner_profile_id ELSE 'squad:' || sm.squad_id END AS group_key,
   CASE WHEN sm.squad_id IS NULL THEN 'solo' ELSE 'squad' END AS group_type,
   COALESCE(sm.squad_id,0) AS squad_id,
   COALESCE(s.name,'') AS squad_name,
-  t.owner_profile_id AS owner_profile_id,
+  MIN(t.owner_profile_id) AS owner_profile_id,
   COALESCE(up.name,'') AS owner_name,
   COALESCE(up.user_id,'') AS owner_steamid,
   COUNT(*) AS flags
@@ -196,7 +197,7 @@ LEFT JOIN (
 ) sm ON sm.user_profile_id = t.owner_profile_id
 LEFT JOIN squad s ON s.id = sm.squad_id
 LEFT JOIN user_profile up ON up.id = t.owner_profile_id
-GROUP BY group_key, group_type, sm.squad_id, s.name, t.owner_profile_id, up.name, up.user_id
+GROUP BY group_key, group_type, sm.squad_id, s.name
 ORDER BY flags DESC
 ";
       using var cmd = con.CreateCommand();
@@ -275,7 +276,6 @@ ORDER BY flags DESC
 
       var ownerSquad = LoadOwnerSquadFromDb(con, upids);
       var squadSizes = LoadSquadSizes(con);
-      var squadNames = LoadSquadNames(con, ownerSquad.Values.Distinct().ToList());
 
       var ownerSquadEffective = new Dictionary<int, int>(ownerSquad);
 
@@ -297,6 +297,9 @@ ORDER BY flags DESC
         if (fallbackSquad > 0)
           ownerSquadEffective[upid] = fallbackSquad;
       }
+
+      // Names also for squads known only from vehicle XML.
+      var squadNames = LoadSquadNames(con, ownerSquadEffective.Values.Distinct().ToList());
 
       // Despite its name, this maps each owner key to its player count.
       var entityToOwnerUpid = new Dictionary<string, int>();
@@ -366,6 +369,9 @@ ORDER BY flags DESC
                         rules.VehicleSquadTiers,
                         players,
                         rules.MaxVehiclesSquad);
+
+          // Deaktiviert (-1) -> nicht als Violation werten
+          if (allowed < 0) continue;
 
           int overBy = used - allowed;
           if (overBy <= 0) continue;

@@ -53,6 +53,11 @@ public class ViolationTests
         Assert.Equal(("Solo: Charlie", 2, 1, 1), (row.GroupLabel, row.Flags, row.Allowed, row.OverBy));
 
         Assert.Empty(Service(new ViolationRulesSettings()).LoadFlagViolations());
+
+        // A second Wolves member places a flag: the squad's flags are counted together.
+        TestEnv.Exec(AppPaths.LocalDbPath, "INSERT INTO base_element VALUES (1008, 100, 'BP_Base_Flag_C', 3, 1.0);");
+        var squad = Assert.Single(Service(new ViolationRulesSettings { MaxFlagsSquad = 1 }).LoadFlagViolations());
+        Assert.Equal(("Squad: Wolves", 2, 1), (squad.GroupLabel, squad.Flags, squad.OverBy));
     }
 
     [Fact]
@@ -70,6 +75,22 @@ public class ViolationTests
         Assert.Equal(new[] { "Solo: Charlie", "Squad: Bears" }, rows.Select(r => r.GroupLabel));
         Assert.Equal((3, 2, 1), (rows[0].BaseUsed, rows[0].BaseAllowed, rows[0].OverBy));
         Assert.Equal((3, 2, 2, 1), (rows[1].BaseUsed, rows[1].BaseAllowed, rows[1].Players, rows[1].OverBy));
+
+        // -1 turns the solo limit off.
+        rules.MaxVehiclesSolo = -1;
+        Assert.Equal("Squad: Bears", Assert.Single(Service(rules).LoadVehicleViolations(rules)).GroupLabel);
+    }
+
+    [Fact]
+    public void Vehicle_owner_without_squad_row_takes_the_squad_named_in_its_vehicles()
+    {
+        TestEnv.Exec(AppPaths.LocalDbPath, "INSERT INTO squad VALUES (30, 'Hawks');" +
+            "UPDATE item_entity SET xml = '<Item _owningUserProfileId=\"4\" _owningSquadId=\"30\" />' WHERE entity_id IN (6001, 6002, 6003);");
+        var rules = new ViolationRulesSettings { VehicleMode = VehicleRuleMode.ExpertTiers, MaxVehiclesSquad = 2 };
+
+        var row = Assert.Single(Service(rules).LoadVehicleViolations(rules), r => r.SquadId == 30);
+
+        Assert.Equal(("Squad: Hawks", "Hawks", 3, 1), (row.GroupLabel, row.SquadName, row.BaseUsed, row.OverBy));
     }
 
     [Fact]
