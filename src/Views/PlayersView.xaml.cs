@@ -27,6 +27,7 @@ namespace ScumDBTool.Views
         private string _liveQuery = "";
         private bool _autoHooked;
         private bool _suppressNextSuggest;
+        private int _logsLoadId;
 
         // Whitelist: was wir wirklich in der DB gefunden haben
         private HashSet<string> _lastSuggestions = new(StringComparer.OrdinalIgnoreCase);
@@ -203,6 +204,7 @@ namespace ScumDBTool.Views
             if (token.IsCancellationRequested) return;
 
             SearchBox.ItemsSource = list;
+            _lastSuggestions = new HashSet<string>(list, StringComparer.OrdinalIgnoreCase);
 
             // neu öffnen (wenn vorher zu bleiben)
             SearchBox.IsDropDownOpen = false;
@@ -564,6 +566,8 @@ namespace ScumDBTool.Views
 
         private async void LoadLogsForCurrentPlayerAsync(string playerName, string steamId)
         {
+            // Only the newest load may fill the grid and end the overlay.
+            int loadId = ++_logsLoadId;
             SetBusy(true, "Spieler wird geladen…", "Logs werden durchsucht…");
             LogsStatusText.Text = "Logs werden geladen…";
             LogsGrid.ItemsSource = null;
@@ -573,6 +577,7 @@ namespace ScumDBTool.Views
             {
                 // At most 4000 log rows are requested.
                 var rows = await Task.Run(() => _svc.LoadPlayerLogs(playerName, steamId, 4000));
+                if (loadId != _logsLoadId) return;
 
                 LogsGrid.ItemsSource = rows;
                 LogsTitle.Text = $"Logs ({rows.Count})";
@@ -585,7 +590,7 @@ namespace ScumDBTool.Views
             }
             finally
             {
-                SetBusy(false);
+                if (loadId == _logsLoadId) SetBusy(false);
             }
         }
 

@@ -699,6 +699,8 @@ namespace ScumDBTool.Views
                         .ToList();
                 }
 
+                // MaxValue -1 turns a wardrobe tier off, so only the squad size is checked.
+                if (_wardrobeTierItems.Any(t => t.SquadSize <= 0)) throw new Exception("Wardrobe-Staffelung: Squadgröße muss > 0 sein.");
                 r.WardrobeSquadTiers = _wardrobeTierItems.OrderBy(t => t.SquadSize).ToList();
 
                 // Flugzeug / Boot
