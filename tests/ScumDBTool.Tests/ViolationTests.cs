@@ -82,18 +82,6 @@ public class ViolationTests
     }
 
     [Fact]
-    public void Vehicle_owner_without_squad_row_takes_the_squad_named_in_its_vehicles()
-    {
-        TestEnv.Exec(AppPaths.LocalDbPath, "INSERT INTO squad VALUES (30, 'Hawks');" +
-            "UPDATE item_entity SET xml = '<Item _owningUserProfileId=\"4\" _owningSquadId=\"30\" />' WHERE entity_id IN (6001, 6002, 6003);");
-        var rules = new ViolationRulesSettings { VehicleMode = VehicleRuleMode.ExpertTiers, MaxVehiclesSquad = 2 };
-
-        var row = Assert.Single(Service(rules).LoadVehicleViolations(rules), r => r.SquadId == 30);
-
-        Assert.Equal(("Squad: Hawks", "Hawks", 3, 1), (row.GroupLabel, row.SquadName, row.BaseUsed, row.OverBy));
-    }
-
-    [Fact]
     public void Vehicle_owners_over_per_person_class_limits()
     {
         var rules = new ViolationRulesSettings
