@@ -242,10 +242,10 @@ namespace ScumDBTool.Views
                 el.StrokeThickness = stroke;
 
                 // Neue Position anhand der ursprünglichen Bildpunkte berechnen:
-                if (el.Tag is Point ogg)
+                if (el.Tag is Point origin)
                 {
-                    Canvas.SetLeft(el, ogg.X - el.Width / 2);
-                    Canvas.SetTop(el, ogg.Y - el.Height / 2);
+                    Canvas.SetLeft(el, origin.X - el.Width / 2);
+                    Canvas.SetTop(el, origin.Y - el.Height / 2);
                 }
             }
         }
@@ -281,11 +281,11 @@ namespace ScumDBTool.Views
             MapScroll.UpdateLayout();
 
             // Danach denselben Weltpunkt so verschieben, dass er unter der Maus bleibt
-            double ndoW = worldX * next - mouse.X;
-            double ndoV = worldY * next - mouse.Y;
+            double newOffH = worldX * next - mouse.X;
+            double newOffV = worldY * next - mouse.Y;
 
-            MapScroll.ScrollToHorizontalOffset(ndoW);
-            MapScroll.ScrollToVerticalOffset(ndoV);
+            MapScroll.ScrollToHorizontalOffset(newOffH);
+            MapScroll.ScrollToVerticalOffset(newOffV);
 
             UpdateMarkerSizes();
         }
