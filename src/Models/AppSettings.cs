@@ -85,7 +85,7 @@ public class ViolationRulesSettings
     public int MaxWardrobesPerBase { get; set; } = -1;
 
     /// <summary>Basis-Teil-Claims (Claim_Area_Child_*) ohne Fahne im gleichen KO-Quadrat. -1 = Check aus.</summary>
-    public int BasesWithoutFlags { get; set; } = -1;
+    public int BasesWithoutFlags { get; set; } = FeatureMode.Off;
 
     // ── Squad-Tiers: Limits nach tatsächlicher Gruppengröße ──
     public List<SquadTierLimit> VehicleSquadTiers { get; set; } = new();

@@ -442,7 +442,7 @@ namespace ScumDBTool.Views
             ApplyStarSingleRule(EnableChestsCheck, MaxChestsPerBaseBox, _settings.ViolationRules.MaxChestsPerBase, defaultValue: 50);
 
             // ---- Basen ohne Banner ----
-            EnableBasesWithoutFlagsCheck.IsChecked = _settings.ViolationRules.BasesWithoutFlags != -1;
+            EnableBasesWithoutFlagsCheck.IsChecked = _settings.ViolationRules.BasesWithoutFlags != FeatureMode.Off;
             BasesWithoutFlagsValueCheck.IsEnabled = EnableBasesWithoutFlagsCheck.IsChecked == true;
             BasesWithoutFlagsValueCheck.IsChecked = (_settings.ViolationRules.BasesWithoutFlags == 1);
 
@@ -745,7 +745,7 @@ namespace ScumDBTool.Views
                 if (EnableBasesWithoutFlagsCheck.IsChecked == true)
                     r.BasesWithoutFlags = (BasesWithoutFlagsValueCheck.IsChecked == true) ? 1 : 0;
                 else
-                    r.BasesWithoutFlags = -1;
+                    r.BasesWithoutFlags = FeatureMode.Off;
 
                 r.CabinetNeedles ??= new Dictionary<string, bool>();
 
