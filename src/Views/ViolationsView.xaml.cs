@@ -147,7 +147,7 @@ namespace ScumDBTool.Views
 
         /// <summary>
         /// Try to extract a "teleport target" coordinate from violation rows.
-        /// Supports different naming conventions across V1/V2 row types.
+        /// Supports different naming conventions across the row types.
         /// </summary>
         private static bool TryGetTeleportFromRow(object row, out double x, out double y)
         {
